@@ -46,7 +46,8 @@ namespace LorriRa {
       // location.
       helperDir = Application.StartupPath;
       BuildUi();
-      BeginScan();
+      // The first scan waits for Load, when the window handle exists for its BeginInvoke calls.
+      Load += (s, e) => BeginScan();
     }
 
     void BuildUi() {
@@ -83,6 +84,7 @@ namespace LorriRa {
 
       cboTargets = new ComboBox();
       cboTargets.DropDownStyle = ComboBoxStyle.DropDownList;
+      cboTargets.DisplayMember = "Display";
       cboTargets.SetBounds(18, 28, 540, 24);
       cboTargets.SelectedIndexChanged += (s, e) => RefreshInfo();
       g1.Controls.Add(cboTargets);
@@ -288,6 +290,7 @@ namespace LorriRa {
         List<InstallInfo> found = InstallLocator.Scan(null);
         this.BeginInvoke((MethodInvoker)(() => {
         foreach (var i in found) cboTargets.Items.Add(i);
+        Log("扫描完成，找到 " + found.Count + " 个柠檬虾。");
         if (found.Count > 0) cboTargets.SelectedIndex = 0;
         else {
           lblInfo.Text = "没有自动找到柠檬虾，请插入 U 盘后点「重新扫描」，或点「手动选择…」。";
