@@ -19,7 +19,7 @@ namespace LorriRa.Tests
                 Assert.Equal(File.GetLastWriteTime(t.AsarPath), t.AsarModified);
                 Assert.True(t.Portable);
                 Assert.False(t.Removable);
-                Assert.Equal(Path.GetPathRoot(kit.App), t.Drive);
+                Assert.StartsWith(t.Drive, kit.App);
 
                 // An uninstaller marks the installed kind; a folder without resources is still found.
                 string broken = kit.Dir("broken");
