@@ -37,8 +37,7 @@ def zip_with_manifest(zpath, manifest, files):
         for rel, text in files.items():
             z.writestr(manifest["payloadRoot"] + "/" + rel, text)
     sha, size = digest(zpath)
-    return {"version": manifest.get("version"), "url": os.path.relpath(zpath, os.path.dirname(os.path.dirname(zpath))),
-            "sha512": sha, "size": size}
+    return {"version": manifest.get("version"), "url": "packages/" + os.path.basename(zpath), "sha512": sha, "size": size}
 
 
 def channel_files(name, version):
