@@ -229,21 +229,7 @@ namespace LorriRa
             using (FileStream src = File.OpenRead(local))
             using (FileStream file = new FileStream(tmp, FileMode.Create, FileAccess.Write))
             {
-                byte[] buf = new byte[65536];
-                long got = 0;
-                long lastReport = 0;
-                int n;
-                while ((n = src.Read(buf, 0, buf.Length)) > 0)
-                {
-                    file.Write(buf, 0, n);
-                    got += n;
-                    // Progress fires about once per MiB plus at the final byte.
-                    if (onProgress != null && (got - lastReport > 1048576 || got == total))
-                    {
-                        onProgress(got, total);
-                        lastReport = got;
-                    }
-                }
+                UpdateApi.CopyWithProgress(src, file, total, onProgress);
             }
             TryDelete(dest);
             File.Move(tmp, dest);

@@ -102,21 +102,7 @@ namespace LorriRa
                 using (FileStream file = new FileStream(tmp, FileMode.Create, FileAccess.Write))
                 {
                     long total = resp.ContentLength;
-                    byte[] buf = new byte[65536];
-                    long got = 0;
-                    long lastReport = 0;
-                    int n;
-                    while ((n = src.Read(buf, 0, buf.Length)) > 0)
-                    {
-                        file.Write(buf, 0, n);
-                        got += n;
-                        // Progress fires about once per MiB plus at the final byte.
-                        if (onProgress != null && (got - lastReport > 1048576 || got == total))
-                        {
-                            onProgress(got, total);
-                            lastReport = got;
-                        }
-                    }
+                    long got = CopyWithProgress(src, file, total, onProgress);
                     if (total > 0 && got != total)
                     {
                         throw new Exception("下载不完整（期望 " + total + "，实际 " + got + "）。");
@@ -130,6 +116,29 @@ namespace LorriRa
                 try { if (File.Exists(tmp)) { File.Delete(tmp); } } catch { }
                 throw;
             }
+        }
+
+        /// <summary>
+        /// Copies src to dst, reporting (done, total) about once per MiB and at the final byte;
+        /// returns the number of bytes copied.
+        /// </summary>
+        internal static long CopyWithProgress(Stream src, Stream dst, long total, Action<long, long> onProgress)
+        {
+            byte[] buf = new byte[65536];
+            long got = 0;
+            long lastReport = 0;
+            int n;
+            while ((n = src.Read(buf, 0, buf.Length)) > 0)
+            {
+                dst.Write(buf, 0, n);
+                got += n;
+                if (onProgress != null && (got - lastReport > 1048576 || got == total))
+                {
+                    onProgress(got, total);
+                    lastReport = got;
+                }
+            }
+            return got;
         }
 
         private static PackFile ReadPack(Dictionary<string, object> o)
