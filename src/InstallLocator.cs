@@ -64,9 +64,10 @@ namespace LorriRa
         {
             try
             {
-                if (File.Exists(Path.Combine(dir, EXE_NAME)) && seen.Add(Path.GetFullPath(dir)))
+                string full = Path.GetFullPath(dir);
+                if (File.Exists(Path.Combine(full, EXE_NAME)) && seen.Add(full))
                 {
-                    found.Add(Read(Path.GetFullPath(dir), drives));
+                    found.Add(Read(full, drives));
                 }
                 if (depth >= 2)
                 {
