@@ -107,7 +107,9 @@ namespace LorriRa.Stubs
             }
             catch (Exception ex)
             {
-                Answer(ctx, 500, Err(ex.Message), secret);
+                // An answer already begun (e.g. a download the client cut off) can't be replaced: drop it.
+                try { Answer(ctx, 500, Err(ex.Message), secret); }
+                catch { ctx.Response.Abort(); }
             }
         }
 
