@@ -372,7 +372,7 @@ namespace LorriRa
                 if (curOld != null)
                 {
                     string oldDir = Str(curOld, "dir");
-                    if (!string.Equals(System.IO.Path.GetFullPath(oldDir), System.IO.Path.GetFullPath(destVer), StringComparison.OrdinalIgnoreCase)
+                    if (oldDir != null && !string.Equals(System.IO.Path.GetFullPath(oldDir), System.IO.Path.GetFullPath(destVer), StringComparison.OrdinalIgnoreCase)
                         && System.IO.Directory.Exists(oldDir))
                     {
                         Dictionary<string, object> newPrv = new Dictionary<string, object>();
@@ -486,18 +486,22 @@ namespace LorriRa
         // ===================== 共用：原子写 JSON / 时间 / 安全删 =====================
 
         /// <summary>
-        /// 写 JSON：先写 .tmp-&lt;tick&gt;，再删旧文件，后 Move 到目标文件名。
+        /// 写 JSON：先写 .tmp-&lt;tick&gt;，再用它替换旧文件（File.Replace，无旧文件时 Move）。
         /// </summary>
         private static void AtomicWriteJson(string file, Dictionary<string, object> obj)
         {
-            // The temporary file sits next to the target, so the Move stays on the same volume.
-            // The old file is deleted first because File.Move will not overwrite.
+            // The temporary file sits next to the target, so the Replace or Move stays on the same
+            // volume. File.Replace swaps it in at once, so the old file stays whole until then.
             string tmp = file + ".tmp-" + DateTime.Now.Ticks;
             // UTF-8 is written without a BOM so that the pointer files carry no leading marker
             // bytes.
             System.IO.File.WriteAllText(tmp, ToJson(obj), new System.Text.UTF8Encoding(false));
-            TryDelete(file);
-            System.IO.File.Move(tmp, file);
+            try
+            {
+                if (System.IO.File.Exists(file)) { System.IO.File.Replace(tmp, file, null); }
+                else { System.IO.File.Move(tmp, file); }
+            }
+            catch { TryDelete(tmp); throw; }
         }
 
         private static string ToJson(object o)

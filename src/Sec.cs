@@ -100,9 +100,16 @@ namespace LorriRa
             return headers;
         }
 
+        /// <summary>How far an answer's timestamp may stand from now (5 minutes either way).</summary>
+        private const long ResponseMaxSkewMs = 5 * 60 * 1000;
+
+        /// <summary>Nonces of the answers already accepted in this process.</summary>
+        private static readonly HashSet<string> SeenNonces = new HashSet<string>();
+
         /// <summary>
         /// 服务端应答签名校验 —— canonical 三行：timestamp \n nonce \n hex(sha256(rawBodyBytes))。
-        /// 校验响应头 x-garvotia-timestamp/-nonce/-auth 是否与正文匹配（确保响应未被篡改）。
+        /// 校验响应头 x-garvotia-timestamp/-nonce/-auth 是否与正文匹配（确保响应未被篡改），
+        /// 且 timestamp 在当前时间前后 5 分钟内、nonce 未被用过（拒绝重放的旧应答）。
         /// 返回 null = 通过；非 null = 拒绝原因。
         /// </summary>
         public static string VerifyResponse(string secret, System.Net.WebHeaderCollection headers, byte[] raw)
@@ -122,8 +129,12 @@ namespace LorriRa
 
                 // Base64 output is compared byte-for-byte, so any difference in padding or case
                 // fails the check.
-                if (SlowEq(expected, sig)) { return null; }
-                return "bad-signature";
+                if (!SlowEq(expected, sig)) { return "bad-signature"; }
+                if (Math.Abs(MsNow() - long.Parse(ts)) > ResponseMaxSkewMs) { return "stale-timestamp"; }
+                lock (SeenNonces)
+                {
+                    return SeenNonces.Add(nonce) ? null : "replayed-nonce";
+                }
             }
             catch (Exception ex)
             {

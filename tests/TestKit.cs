@@ -197,9 +197,10 @@ namespace LorriRa.Tests
 
         /// <summary>
         /// A server answering each path with route's text, signed with Secret; alterBody changes
-        /// the text after signing and alterSig replaces the signature.
+        /// the text after signing and alterSig replaces the signature; ageMs dates the answers back
+        /// and nonce, when given, is used for every answer.
         /// </summary>
-        public void StartFake(Func<string, string> route, bool alterBody = false, bool alterSig = false)
+        public void StartFake(Func<string, string> route, bool alterBody = false, bool alterSig = false, long ageMs = 0, string nonce = null)
         {
             int port = FreePort();
             var l = new HttpListener();
@@ -212,10 +213,10 @@ namespace LorriRa.Tests
                     HttpListenerContext c;
                     try { c = l.GetContext(); } catch { return; }
                     byte[] raw = Encoding.UTF8.GetBytes(route(c.Request.Url.AbsolutePath).Replace("{self}", "http://127.0.0.1:" + port));
-                    string ts = Sec.MsNow().ToString(), nonce = Sec.RandomNonce(16);
+                    string ts = (Sec.MsNow() - ageMs).ToString(), n = nonce ?? Sec.RandomNonce(16);
                     c.Response.Headers["x-garvotia-timestamp"] = ts;
-                    c.Response.Headers["x-garvotia-nonce"] = nonce;
-                    c.Response.Headers["x-garvotia-auth"] = Sec.HmacB64(alterSig ? "other" : Secret, ts + "\n" + nonce + "\n" + Sec.Sha256Hex(raw));
+                    c.Response.Headers["x-garvotia-nonce"] = n;
+                    c.Response.Headers["x-garvotia-auth"] = Sec.HmacB64(alterSig ? "other" : Secret, ts + "\n" + n + "\n" + Sec.Sha256Hex(raw));
                     if (alterBody) raw[raw.Length - 2] ^= 1;
                     c.Response.OutputStream.Write(raw, 0, raw.Length);
                     c.Response.Close();

@@ -50,6 +50,23 @@ namespace LorriRa.Tests
         }
 
         [Fact]
+        public void StaleOrReplayedAnswerIsRefused()
+        {
+            const string answer = "{\"edition\":\"pro\",\"shell\":null,\"resources\":null}";
+            using (var kit = new TestKit())
+            {
+                kit.StartFake(p => answer, ageMs: 10 * 60 * 1000);
+                Assert.Contains("stale-timestamp", Assert.Throws<Exception>(() => UpdateApi.Check("pro")).Message);
+            }
+            using (var kit = new TestKit())
+            {
+                kit.StartFake(p => answer, nonce: Sec.RandomNonce(16));
+                Assert.Equal("pro", UpdateApi.Check("pro").Edition);
+                Assert.Contains("replayed-nonce", Assert.Throws<Exception>(() => UpdateApi.Check("pro")).Message);
+            }
+        }
+
+        [Fact]
         public void RequestWithWrongSecretIsRefusedByServer()
         {
             using (var kit = new TestKit())
