@@ -283,7 +283,7 @@ namespace LorriRa
             // Only entries under this prefix are considered; payloadRoot must already be
             // slash-normalised and unterminated.
             string prefix = payloadRoot + "/";
-            HashSet<string> banned = new HashSet<string>(bad, StringComparer.Ordinal);
+            HashSet<string> rebuild = new HashSet<string>(bad, StringComparer.Ordinal);
             string resolvedStaging = Path.GetFullPath(staging);
             using (ZipArchive zip = ZipFile.OpenRead(zipPath))
             {
@@ -310,7 +310,7 @@ namespace LorriRa
                     // The first path segment decides membership, so only the components being
                     // rebuilt are written to staging.
                     string topLevel = trim.Split('/')[0];
-                    if (!banned.Contains(topLevel))
+                    if (!rebuild.Contains(topLevel))
                     {
                         // 不是待重建的组件
                         continue;
@@ -339,7 +339,7 @@ namespace LorriRa
 
         private static void VerifyStaged(string staging, List<string> bad, Dictionary<string, ManifestFile> fileMap)
         {
-            HashSet<string> banned = new HashSet<string>(bad, StringComparer.Ordinal);
+            HashSet<string> rebuild = new HashSet<string>(bad, StringComparer.Ordinal);
             string topLevel;
             string full;
             foreach (KeyValuePair<string, ManifestFile> kv in fileMap)
@@ -347,7 +347,7 @@ namespace LorriRa
                 string rel = kv.Key;
                 // Entries for healthy components are skipped since they were never extracted.
                 topLevel = rel.Split('/')[0];
-                if (!banned.Contains(topLevel))
+                if (!rebuild.Contains(topLevel))
                 {
                     continue;
                 }
