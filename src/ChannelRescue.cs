@@ -157,10 +157,7 @@ namespace LorriRa
                     int p = total > 0 ? (int)(94 + (3 * done) / total) : 94;
                     ui.Progress(p, "渠道包下载中 " + LorriRa.UpdateApi.Fmt(done) + " / " + LorriRa.UpdateApi.Fmt(total));
                 };
-                FullRescue.FetchFile(meta.ResolvedUrl, zipPath, onProgress, delegate(string line)
-                {
-                    ui.Log(line);
-                });
+                FullRescue.FetchFile(meta.ResolvedUrl, zipPath, onProgress, ui.Log);
                 // Whole-package size and hash are checked before anything is read from the zip.
                 VerifyPackage(zipPath, meta);
                 // 校验目标取自渠道 zip 内嵌的 manifest.json

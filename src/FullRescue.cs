@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -32,10 +33,8 @@ namespace LorriRa
             if (!CanReuse(zipPath, entry))
             {
                 ui.Progress(5, "开始下载完整自救包…");
-                string url = entry.ResolvedUrl;
-                string dst = zipPath;
                 // Download uses 5..45: done=25 of total=100 gives 5 + 1000/100 = 15.
-                FetchFile(url, dst, delegate(long done, long total)
+                FetchFile(entry.ResolvedUrl, zipPath, delegate(long done, long total)
                 {
                     int p = total > 0 ? (int)(5 + (40L * done) / total) : 5;
                     ui.Progress(p, "下载中 " + UpdateApi.Fmt(done) + " / " + UpdateApi.Fmt(total));
@@ -461,7 +460,7 @@ namespace LorriRa
                 return null;
             }
             // 备份名是 resources.rescue-bak-<时间>，按名排序即按时间排序
-            return System.Linq.Enumerable.LastOrDefault(System.Linq.Enumerable.OrderBy(dirs, delegate(string p) { return p; }));
+            return dirs.OrderBy(p => p).LastOrDefault();
         }
 
         public static bool HasBackup(string installDir)

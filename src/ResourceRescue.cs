@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Text;
 using System.Threading;
 
@@ -103,8 +104,7 @@ namespace LorriRa
             try
             {
                 if (!System.IO.File.Exists(file)) { return null; }
-                object o = Json.Parse(System.IO.File.ReadAllText(file, Encoding.UTF8));
-                return Json.AsObj(o);
+                return Json.AsObj(Json.Parse(System.IO.File.ReadAllText(file, Encoding.UTF8)));
             }
             catch
             {
@@ -283,10 +283,9 @@ namespace LorriRa
                 {
                     // The newest resources-*.zip by last write time wins. Any error while listing
                     // leaves localPack null and falls back to downloading.
-                    localPack = System.Linq.Enumerable.FirstOrDefault<string>(
-                        System.Linq.Enumerable.OrderByDescending<string, DateTime>(
-                            System.IO.Directory.GetFiles(helperDir, "resources-*.zip", System.IO.SearchOption.TopDirectoryOnly),
-                            (string p) => System.IO.File.GetLastWriteTime(p)));
+                    localPack = System.IO.Directory.GetFiles(helperDir, "resources-*.zip", System.IO.SearchOption.TopDirectoryOnly)
+                        .OrderByDescending(p => System.IO.File.GetLastWriteTime(p))
+                        .FirstOrDefault();
                 }
             }
             catch { }
@@ -308,7 +307,7 @@ namespace LorriRa
                     {
                         // Download progress maps onto 8–78%. With an unknown total (0 or less) it
                         // stays at 8.
-                        int pct = total > 0 ? (int)(8 + 70.0 * (double)downloaded / (double)total) : 8;
+                        int pct = total > 0 ? (int)(8 + 70.0 * downloaded / total) : 8;
                         ui.Progress(pct, "下载中 " + UpdateApi.Fmt(downloaded) + " / " + UpdateApi.Fmt(total));
                     },
                     ui.Log);
