@@ -155,7 +155,7 @@ namespace LorriRa
                     // Download maps onto 94..97: e.g. done=50 of total=100 gives 94 + 150/100 =
                     // 95. Unknown total stays at 94.
                     int p = total > 0 ? (int)(94 + (3 * done) / total) : 94;
-                    ui.Progress(p, "渠道包下载中 " + LorriRa.UpdateApi.Fmt(done) + " / " + LorriRa.UpdateApi.Fmt(total));
+                    ui.Progress(p, "渠道包下载中 " + UpdateApi.Fmt(done) + " / " + UpdateApi.Fmt(total));
                 };
                 FullRescue.FetchFile(meta.ResolvedUrl, zipPath, onProgress, ui.Log);
                 // Whole-package size and hash are checked before anything is read from the zip.

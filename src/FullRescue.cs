@@ -258,7 +258,7 @@ namespace LorriRa
                     throw new Exception("自救包中没有找到 manifest.json，包可能不正确。");
                 }
                 string text;
-                using (System.IO.Stream st = entry.Open())
+                using (Stream st = entry.Open())
                 using (StreamReader r = new StreamReader(st, Encoding.UTF8))
                 {
                     text = r.ReadToEnd();
@@ -449,7 +449,7 @@ namespace LorriRa
             string[] dirs;
             try
             {
-                dirs = Directory.GetDirectories(installDir, "resources.rescue-bak-*", System.IO.SearchOption.TopDirectoryOnly);
+                dirs = Directory.GetDirectories(installDir, "resources.rescue-bak-*", SearchOption.TopDirectoryOnly);
             }
             catch
             {
@@ -495,7 +495,7 @@ namespace LorriRa
         {
             try
             {
-                foreach (string f in Directory.GetFiles(dir, "*", System.IO.SearchOption.AllDirectories))
+                foreach (string f in Directory.GetFiles(dir, "*", SearchOption.AllDirectories))
                 {
                     try
                     {

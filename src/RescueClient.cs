@@ -28,7 +28,7 @@ namespace LorriRa
             // 部分老系统默认不启用 TLS1.2，需显式打开
             try
             {
-                System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls12;
+                ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
             }
             catch
             {

@@ -45,22 +45,22 @@ namespace LorriRa
         {
             // Every pointer and version path is derived from this one root, so moving it moves all
             // of them.
-            return System.IO.Path.Combine(installDir, "Data", "resource-versions");
+            return Path.Combine(installDir, "Data", "resource-versions");
         }
 
         private static string VersionsDir(string installDir)
         {
-            return System.IO.Path.Combine(RvDir(installDir), "versions");
+            return Path.Combine(RvDir(installDir), "versions");
         }
 
         private static string CurrentFile(string installDir)
         {
-            return System.IO.Path.Combine(RvDir(installDir), "current.json");
+            return Path.Combine(RvDir(installDir), "current.json");
         }
 
         private static string PreviousFile(string installDir)
         {
-            return System.IO.Path.Combine(RvDir(installDir), "previous.json");
+            return Path.Combine(RvDir(installDir), "previous.json");
         }
 
         // ===================== 只读：状态 =====================
@@ -76,12 +76,12 @@ namespace LorriRa
                 r.CurrentVersion = Str(cur, "version");
                 // A pointer whose "dir" is missing gives a null path, which Directory.Exists
                 // reports as false.
-                r.CurrentDirExists = System.IO.Directory.Exists(Str(cur, "dir"));
+                r.CurrentDirExists = Directory.Exists(Str(cur, "dir"));
             }
             if (prv != null)
             {
                 r.PreviousVersion = Str(prv, "version");
-                r.PreviousDirExists = System.IO.Directory.Exists(Str(prv, "dir"));
+                r.PreviousDirExists = Directory.Exists(Str(prv, "dir"));
             }
             return r;
         }
@@ -92,7 +92,7 @@ namespace LorriRa
             Dictionary<string, object> prv = ReadPointer(PreviousFile(installDir));
             // Rollback needs both the pointer and its directory. This check matches the two checks
             // at the start of Rollback.
-            return prv != null && System.IO.Directory.Exists(Str(prv, "dir"));
+            return prv != null && Directory.Exists(Str(prv, "dir"));
         }
 
         /// <summary>
@@ -103,8 +103,8 @@ namespace LorriRa
         {
             try
             {
-                if (!System.IO.File.Exists(file)) { return null; }
-                return Json.AsObj(Json.Parse(System.IO.File.ReadAllText(file, Encoding.UTF8)));
+                if (!File.Exists(file)) { return null; }
+                return Json.AsObj(Json.Parse(File.ReadAllText(file, Encoding.UTF8)));
             }
             catch
             {
@@ -129,13 +129,13 @@ namespace LorriRa
             {
                 // Entry names are top-level only, directories first and then files, the same order
                 // Redownload uses.
-                foreach (string p in System.IO.Directory.GetDirectories(dir))
+                foreach (string p in Directory.GetDirectories(dir))
                 {
-                    list.Add(System.IO.Path.GetFileName(p));
+                    list.Add(Path.GetFileName(p));
                 }
-                foreach (string p in System.IO.Directory.GetFiles(dir))
+                foreach (string p in Directory.GetFiles(dir))
                 {
-                    list.Add(System.IO.Path.GetFileName(p));
+                    list.Add(Path.GetFileName(p));
                 }
             }
             catch
@@ -161,7 +161,7 @@ namespace LorriRa
                 throw new Exception("没有找到上一版资源指针（previous.json）。");
             }
             string prvDir = Str(prv, "dir");
-            if (!System.IO.Directory.Exists(prvDir))
+            if (!Directory.Exists(prvDir))
             {
                 throw new Exception("上一版资源目录已不存在，无法回滚：" + prvDir);
             }
@@ -189,7 +189,7 @@ namespace LorriRa
             if (cur != null)
             {
                 string curDir = Str(cur, "dir");
-                if (System.IO.Directory.Exists(curDir))
+                if (Directory.Exists(curDir))
                 {
                     Dictionary<string, object> newPrv = new Dictionary<string, object>();
                     newPrv["version"] = Str(cur, "version");
@@ -225,7 +225,7 @@ namespace LorriRa
             string prv = PreviousFile(installDir);
             // Throws only when both pointers are absent. A single remaining pointer is still
             // backed up and removed.
-            if (!System.IO.File.Exists(cur) && !System.IO.File.Exists(prv))
+            if (!File.Exists(cur) && !File.Exists(prv))
             {
                 throw new Exception("当前没有热更资源指针，本来就使用出厂内置资源，无需重置。");
             }
@@ -243,12 +243,12 @@ namespace LorriRa
         {
             try
             {
-                if (!System.IO.File.Exists(file)) { return; }
+                if (!File.Exists(file)) { return; }
                 string bak = file + ".reset-bak";
                 // Any older backup is removed first because File.Move fails when the target
                 // exists. Only the latest reset is kept.
                 TryDelete(bak);
-                System.IO.File.Move(file, bak);
+                File.Move(file, bak);
             }
             catch
             {
@@ -283,22 +283,22 @@ namespace LorriRa
                 {
                     // The newest resources-*.zip by last write time wins. Any error while listing
                     // leaves localPack null and falls back to downloading.
-                    localPack = System.IO.Directory.GetFiles(helperDir, "resources-*.zip", System.IO.SearchOption.TopDirectoryOnly)
-                        .OrderByDescending(p => System.IO.File.GetLastWriteTime(p))
+                    localPack = Directory.GetFiles(helperDir, "resources-*.zip", SearchOption.TopDirectoryOnly)
+                        .OrderByDescending(p => File.GetLastWriteTime(p))
                         .FirstOrDefault();
                 }
             }
             catch { }
 
             string dlPath;
-            if (!string.IsNullOrEmpty(localPack) && System.IO.File.Exists(localPack))
+            if (!string.IsNullOrEmpty(localPack) && File.Exists(localPack))
             {
                 dlPath = localPack;
-                ui.Log("使用同目录离线资源包：" + System.IO.Path.GetFileName(localPack));
+                ui.Log("使用同目录离线资源包：" + Path.GetFileName(localPack));
             }
             else
             {
-                dlPath = System.IO.Path.Combine(work, res.Name);
+                dlPath = Path.Combine(work, res.Name);
                 ui.Log("服务器最新资源：" + res.Version + "（" + UpdateApi.Fmt(res.Size) + "），正在获取下载地址…");
                 string dlUrl = UpdateApi.SignDownloadUrl(res.Key);
                 ui.Progress(8, "开始下载资源包…");
@@ -316,7 +316,7 @@ namespace LorriRa
             // 完整性校验（sha512 强制 + 大小兜底）
             ui.Progress(80, "正在校验资源包完整性…");
             string actual = Sec.Sha512HexFile(dlPath);
-            long fsize = new System.IO.FileInfo(dlPath).Length;
+            long fsize = new FileInfo(dlPath).Length;
             // The hash is compared case-insensitively, so upper- and lower-case hex both match.
             if (!string.Equals(actual, res.Sha512, StringComparison.OrdinalIgnoreCase))
             {
@@ -330,13 +330,13 @@ namespace LorriRa
 
             // 解压到新的 versions\res-<ver> 目录（暂存 .stage → rename）
             string verDir = VersionsDir(installDir);
-            System.IO.Directory.CreateDirectory(verDir);
+            Directory.CreateDirectory(verDir);
             string version = res.Version;
             // A tick-stamped stage name keeps concurrent or leftover runs from colliding with each
             // other or with res-<ver>.
-            string stageDir = System.IO.Path.Combine(verDir, ".stage-rescue-" + DateTime.Now.Ticks);
-            string destVer = System.IO.Path.Combine(verDir, "res-" + version);
-            System.IO.Directory.CreateDirectory(stageDir);
+            string stageDir = Path.Combine(verDir, ".stage-rescue-" + DateTime.Now.Ticks);
+            string destVer = Path.Combine(verDir, "res-" + version);
+            Directory.CreateDirectory(stageDir);
             try
             {
                 ui.Progress(84, "正在解压资源包…");
@@ -344,24 +344,24 @@ namespace LorriRa
                 ExtractZip(dlPath, stageDir, ui);
 
                 // 目标目录已存在 → 清掉再 rename
-                if (System.IO.Directory.Exists(destVer))
+                if (Directory.Exists(destVer))
                 {
                     ui.Log("目标版本目录已存在，先清理再替换…");
                     DeleteTreeWithRetry(destVer);
                 }
                 // The archive is fully extracted before the existing version folder is removed, so
                 // a bad archive leaves destVer intact. Move requires destVer to be absent.
-                System.IO.Directory.Move(stageDir, destVer);
+                Directory.Move(stageDir, destVer);
 
                 // 生成 entries（解压后的一级子目录名 + 一级文件名）
                 List<string> entries = new List<string>();
-                foreach (string p in System.IO.Directory.GetDirectories(destVer))
+                foreach (string p in Directory.GetDirectories(destVer))
                 {
-                    entries.Add(System.IO.Path.GetFileName(p));
+                    entries.Add(Path.GetFileName(p));
                 }
-                foreach (string p in System.IO.Directory.GetFiles(destVer))
+                foreach (string p in Directory.GetFiles(destVer))
                 {
-                    entries.Add(System.IO.Path.GetFileName(p));
+                    entries.Add(Path.GetFileName(p));
                 }
 
                 // 先把当前 current（若有）备份成 previous，再写新 current
@@ -371,8 +371,8 @@ namespace LorriRa
                 if (curOld != null)
                 {
                     string oldDir = Str(curOld, "dir");
-                    if (oldDir != null && !string.Equals(System.IO.Path.GetFullPath(oldDir), System.IO.Path.GetFullPath(destVer), StringComparison.OrdinalIgnoreCase)
-                        && System.IO.Directory.Exists(oldDir))
+                    if (oldDir != null && !string.Equals(Path.GetFullPath(oldDir), Path.GetFullPath(destVer), StringComparison.OrdinalIgnoreCase)
+                        && Directory.Exists(oldDir))
                     {
                         Dictionary<string, object> newPrv = new Dictionary<string, object>();
                         newPrv["version"] = Str(curOld, "version");
@@ -399,7 +399,7 @@ namespace LorriRa
                 TryDelete(stageDir);
                 // The stage is a directory, so the recursive delete is what actually removes it.
                 // It is a no-op after a successful move.
-                try { if (System.IO.Directory.Exists(stageDir)) { System.IO.Directory.Delete(stageDir, true); } } catch { }
+                try { if (Directory.Exists(stageDir)) { Directory.Delete(stageDir, true); } } catch { }
             }
 
             // 下载包清理：本地离线包保留，服务器下载的清掉
@@ -415,20 +415,20 @@ namespace LorriRa
         /// </summary>
         private static void ExtractZip(string zipPath, string destRoot, IUpgradeHost ui)
         {
-            string rootFull = System.IO.Path.GetFullPath(destRoot);
+            string rootFull = Path.GetFullPath(destRoot);
             using (ZipArchive arch = ZipFile.OpenRead(zipPath))
             {
                 foreach (ZipArchiveEntry entry in arch.Entries)
                 {
                     // Both separator styles are normalized and leading separators are stripped, so
                     // "/x" and "\x" stay under the root.
-                    string inner = entry.FullName.Replace('\\', System.IO.Path.DirectorySeparatorChar).Replace('/', System.IO.Path.DirectorySeparatorChar).TrimStart(System.IO.Path.DirectorySeparatorChar);
+                    string inner = entry.FullName.Replace('\\', Path.DirectorySeparatorChar).Replace('/', Path.DirectorySeparatorChar).TrimStart(Path.DirectorySeparatorChar);
                     if (inner.Length == 0) { continue; }
                     // Checked after GetFullPath so that ".." segments are already resolved. The
                     // separator suffix stops a sibling such as "root2" from passing the prefix
                     // test.
-                    string dest = System.IO.Path.GetFullPath(System.IO.Path.Combine(rootFull, inner));
-                    if (!dest.StartsWith(rootFull + System.IO.Path.DirectorySeparatorChar, StringComparison.Ordinal) &&
+                    string dest = Path.GetFullPath(Path.Combine(rootFull, inner));
+                    if (!dest.StartsWith(rootFull + Path.DirectorySeparatorChar, StringComparison.Ordinal) &&
                         !string.Equals(dest, rootFull, StringComparison.Ordinal))
                     {
                         throw new Exception("资源包含非法路径（zip-slip）：" + entry.FullName);
@@ -437,10 +437,10 @@ namespace LorriRa
                     // extract.
                     if (entry.FullName.EndsWith("/") || entry.FullName.EndsWith("\\"))
                     {
-                        System.IO.Directory.CreateDirectory(dest);
+                        Directory.CreateDirectory(dest);
                         continue;
                     }
-                    System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(dest));
+                    Directory.CreateDirectory(Path.GetDirectoryName(dest));
                     // Overwrites existing files, so duplicate entry names in the archive leave the
                     // last one written.
                     entry.ExtractToFile(dest, true);
@@ -458,10 +458,10 @@ namespace LorriRa
                 try
                 {
                     ClearReadOnly(dir);
-                    System.IO.Directory.Delete(dir, true);
+                    Directory.Delete(dir, true);
                     return;
                 }
-                catch (System.IO.IOException)
+                catch (IOException)
                 {
                     if (i == 2) { throw; }
                     Thread.Sleep(500);
@@ -474,9 +474,9 @@ namespace LorriRa
         {
             try
             {
-                foreach (string f in System.IO.Directory.GetFiles(dir, "*", System.IO.SearchOption.AllDirectories))
+                foreach (string f in Directory.GetFiles(dir, "*", SearchOption.AllDirectories))
                 {
-                    try { System.IO.File.SetAttributes(f, System.IO.FileAttributes.Normal); } catch { }
+                    try { File.SetAttributes(f, FileAttributes.Normal); } catch { }
                 }
             }
             catch { }
@@ -494,11 +494,11 @@ namespace LorriRa
             string tmp = file + ".tmp-" + DateTime.Now.Ticks;
             // UTF-8 is written without a BOM so that the pointer files carry no leading marker
             // bytes.
-            System.IO.File.WriteAllText(tmp, ToJson(obj), new System.Text.UTF8Encoding(false));
+            File.WriteAllText(tmp, ToJson(obj), new UTF8Encoding(false));
             try
             {
-                if (System.IO.File.Exists(file)) { System.IO.File.Replace(tmp, file, null); }
-                else { System.IO.File.Move(tmp, file); }
+                if (File.Exists(file)) { File.Replace(tmp, file, null); }
+                else { File.Move(tmp, file); }
             }
             catch { TryDelete(tmp); throw; }
         }
@@ -579,7 +579,7 @@ namespace LorriRa
 
         private static void TryDelete(string p)
         {
-            try { if (System.IO.File.Exists(p)) { System.IO.File.Delete(p); } } catch { }
+            try { if (File.Exists(p)) { File.Delete(p); } } catch { }
         }
     }
 }

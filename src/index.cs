@@ -254,7 +254,7 @@ namespace LorriRa {
       var t = Selected();
       if (t == null) { lblInfo.Text = "未选择。"; return; }
       var edition = Dongle.ReadEdition(t.InstallDir);
-      var hasBackup = System.IO.File.Exists(Upgrader.BackupPath(t));
+      var hasBackup = File.Exists(Upgrader.BackupPath(t));
       btnRollback.Enabled = hasBackup;
       btnRestoreBackup.Enabled = FullRescue.HasBackup(t.InstallDir);
       lblInfo.Text = "位置：" + t.AsarPath
