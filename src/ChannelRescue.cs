@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing;
 using System.IO;
 using System.IO.Compression;
-using System.Security.Cryptography;
 using System.Text;
-using System.Windows.Forms;
 
 namespace LorriRa
 {
