@@ -86,31 +86,28 @@ namespace LorriRa
                 return false;
             }
             // 只剩 HOISTED_SKIP 里的条目时按空目录处理。
-            string n;
+            // A node_modules holding only .bin or .package-lock.json counts as empty, so a
+            // folder where install never completed is rebuilt.
+            bool realEntry = false;
+            string[] children = Directory.GetFileSystemEntries(mods);
+            for (int a = 0; a < children.Length; a++)
             {
-                // A node_modules holding only .bin or .package-lock.json counts as empty, so a
-                // folder where install never completed is rebuilt.
-                bool realEntry = false;
-                string[] children = Directory.GetFileSystemEntries(mods);
-                for (int a = 0; a < children.Length; a++)
+                string n = Path.GetFileName(children[a]);
+                if (Array.IndexOf(HOISTED_SKIP, n) >= 0)
                 {
-                    n = Path.GetFileName(children[a]);
-                    if (Array.IndexOf(HOISTED_SKIP, n) >= 0)
-                    {
-                        continue;
-                    }
-                    realEntry = true;
-                    break;
+                    continue;
                 }
-                if (!realEntry)
-                {
-                    reason = "node_modules 为空";
-                    return false;
-                }
-                // Passing means manifests parse, every listed entry file exists and node_modules
-                // has at least one real entry; package contents are not hashed here.
-                return true;
+                realEntry = true;
+                break;
             }
+            if (!realEntry)
+            {
+                reason = "node_modules 为空";
+                return false;
+            }
+            // Passing means manifests parse, every listed entry file exists and node_modules
+            // has at least one real entry; package contents are not hashed here.
+            return true;
         }
 
         // 下载渠道包 → zip 整体校验 → 读 zip 内嵌 manifest.json 逐文件校验 →
@@ -281,16 +278,14 @@ namespace LorriRa
             string resolvedStaging = Path.GetFullPath(staging);
             using (ZipArchive zip = ZipFile.OpenRead(zipPath))
             {
-                string full;
-                string rel;
                 foreach (ZipArchiveEntry entry in zip.Entries)
                 {
-                    full = entry.FullName.Replace('\\', '/');
+                    string full = entry.FullName.Replace('\\', '/');
                     if (!full.StartsWith(prefix, StringComparison.Ordinal))
                     {
                         continue;
                     }
-                    rel = full.Substring(prefix.Length);
+                    string rel = full.Substring(prefix.Length);
                     if (rel.Length == 0)
                     {
                         continue;
@@ -334,18 +329,16 @@ namespace LorriRa
         private static void VerifyStaged(string staging, List<string> bad, Dictionary<string, ManifestFile> fileMap)
         {
             HashSet<string> rebuild = new HashSet<string>(bad, StringComparer.Ordinal);
-            string topLevel;
-            string full;
             foreach (KeyValuePair<string, ManifestFile> kv in fileMap)
             {
                 string rel = kv.Key;
                 // Entries for healthy components are skipped since they were never extracted.
-                topLevel = rel.Split('/')[0];
+                string topLevel = rel.Split('/')[0];
                 if (!rebuild.Contains(topLevel))
                 {
                     continue;
                 }
-                full = Path.Combine(staging, rel.Replace('/', Path.DirectorySeparatorChar));
+                string full = Path.Combine(staging, rel.Replace('/', Path.DirectorySeparatorChar));
                 if (!File.Exists(full))
                 {
                     throw new Exception("渠道包解压后缺少文件：" + rel);
